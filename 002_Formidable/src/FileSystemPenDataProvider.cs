@@ -1,0 +1,180 @@
+using Evmetix.Live.PenAccess.Client;
+using Evmetix.Live.PenAccess.Common;
+using Common.Logging;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Timers;
+
+namespace Formidable
+{
+    /// <summary>
+    /// Polls a folder every SCAN_PERIOD seconds for pen data files.
+    /// </summary>
+    class FileSystemPenDataProvider
+    {
+        private ILog logger = FormidableLogger.Logger;
+
+        public delegate void PenDataFileAvailableHandler(string path);
+
+        public event PenDataFileAvailableHandler PenDataFileAvailable;
+        private System.Timers.Timer timer;
+        private List<string> fileList;
+        private List<string> filesToDelete;
+        private const int SCAN_PERIOD = 3; //seconds
+        private string directory;
+
+
+        public FileSystemPenDataProvider(string directory)
+        {
+            this.directory = directory;
+            fileList = new List<string>();
+            filesToDelete = new List<string>();
+            this.timer = new System.Timers.Timer(SCAN_PERIOD * 1000);
+            this.timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
+            // One-shot timer: each tick restarts it only after the scan finishes, so scans never
+            // overlap even if one takes longer than the period.
+            this.timer.AutoReset = false;
+        }
+
+        public string Directory
+        {
+            get
+            {
+                return this.directory;
+            }
+            set
+            {
+                this.directory = value;
+            }
+        }
+
+        public void DeletePenData(string path)
+        {
+            filesToDelete.Add(path);
+        }
+
+        public void Stop()
+        {
+            this.timer.Stop();
+        }
+
+        public void Start()
+        {
+            this.timer.Start();
+
+        }
+
+        /// <summary>
+        /// Does nothing but rearm the timer while no handler is attached; pending deletes wait
+        /// until one is.
+        /// </summary>
+        private void timer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            if (this.PenDataFileAvailable != null)
+            {
+                string[] unencryptedPgcFiles = { };
+                string[] unencyptedSTFFiles = { };
+                string[] penPgcFiles = { };
+                string[] penSTFFiles = { };
+
+                try
+                {
+                    unencryptedPgcFiles = System.IO.Directory.GetFiles(this.directory, "*.pgc");
+                    unencyptedSTFFiles = System.IO.Directory.GetFiles(this.directory, "*.stf2");
+                    // The variable names are swapped relative to the patterns (this one holds
+                    // encrypted stf2), but since all four arrays are merged below, only the
+                    // combined set matters.
+                    penPgcFiles = System.IO.Directory.GetFiles(this.directory, "*.encrypted-stf2");
+                    penSTFFiles = System.IO.Directory.GetFiles(this.directory, "*.encrypted-pgc");
+
+                    //gather files
+                    List<string> files = new List<string>();
+                    files.AddRange(unencryptedPgcFiles);
+                    files.AddRange(unencyptedSTFFiles);
+                    files.AddRange(penPgcFiles);
+                    files.AddRange(penSTFFiles);
+
+                    foreach (string filePath in files.ToArray())
+                    {
+                        // A path is reported at most once while it stays in fileList; it can only
+                        // be reported again after being deleted through DeletePenData.
+                        if ((!fileList.Contains(filePath)) && isProcessable(filePath))
+                        {
+                            this.fileList.Add(filePath);
+                            this.PenDataFileAvailable(filePath);    
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A scan failure skips the delete pass for this tick; the timer is rearmed so
+                    // scanning resumes in SCAN_PERIOD seconds.
+                    logger.Warn("FileSystemPenDataProvider::timer_Elapsed, caught exception while scanning for files", ex);
+                    //restart the timer
+                    this.timer.Start();
+                    return;
+                }
+
+                //If some files approved, remove them from file list: we don't need to check again when they are gone
+                for (int i = filesToDelete.Count - 1; i >= 0; i--)
+                {
+                    string nextFileToDelete = filesToDelete[i];
+                    try
+                    {
+                        if (File.Exists(nextFileToDelete))
+                        {
+                            File.Delete(nextFileToDelete);
+                        }
+                       
+                    } catch (System.Exception e1)
+                    {
+                        // The path stays in filesToDelete and fileList, so it is retried on the
+                        // next tick and not re-reported meanwhile.
+                        continue; //Lets try next time... 
+                    }
+                    if (fileList.Contains(nextFileToDelete))
+                    {
+                        fileList.Remove(nextFileToDelete);
+                    }
+                    // A path that no longer exists counts as deleted and is dropped too.
+                    filesToDelete.RemoveAt(i);
+                }
+            }
+            this.timer.Start();
+        }
+
+        /// <summary>
+        /// A file counts as ready only if it exists and can be opened for writing with no sharing,
+        /// meaning no other process still holds it; the probe handle is closed at once.
+        /// </summary>
+        private bool isProcessable(string filePath)
+        {
+            if (!File.Exists(filePath))
+            {
+                return false;
+            }
+
+            FileStream fs = null;
+            try
+            {
+                //Is it possible to get lock to file?  If yes, "it's ok"   
+                fs = System.IO.File.Open(filePath, FileMode.Open, FileAccess.Write, FileShare.None);
+            }
+            catch (Exception exx)
+            {
+                return false;
+            }
+            finally
+            {
+                if (fs != null)
+                {
+                    fs.Close();
+                }
+            }
+
+            return true;
+        }
+    }
+}
