@@ -16,7 +16,6 @@ namespace Evmetix.Live.Ink
 
 	public class UnexpectedException : Exception
 	{
-		public UnexpectedException(string message) : base(message) { }
 	}
 
 	public class ConversionOptions

@@ -37,10 +37,7 @@ namespace Evmetix.Live.PenAccess.Common
         void Unlock(string password);
     }
 
-    public interface IPenStrokes
-    {
-        void RemoveStrokes();
-    }
+    public interface IPenStrokes { void RemoveStrokes(); }
 
     public interface IPenData
     {
@@ -179,25 +176,23 @@ namespace Evmetix.Live.PenAccess.Client
 
     class PenData : IPenData
     {
-        private readonly string path;
+        private readonly byte[] data;
         private readonly PenDataType type;
-        private byte[] data;
 
         public PenData(string path, PenDataType type)
         {
-            this.path = path;
+            this.data = File.ReadAllBytes(path);
             this.type = type;
         }
 
         public Stream GetAsStream()
         {
-            data = data ?? File.ReadAllBytes(path);
             return new MemoryStream(data, false);
         }
 
         public long GetDataSize()
         {
-            return GetAsStream().Length;
+            return data.Length;
         }
 
         public PenDataType GetDataType()

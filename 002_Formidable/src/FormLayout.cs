@@ -40,8 +40,6 @@ namespace Formidable
             form.CancelButton = cancel;
             form.AutoSize = true;
             form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            form.FormBorderStyle = FormBorderStyle.FixedDialog;
-            form.StartPosition = FormStartPosition.CenterScreen;
             return message;
         }
     }
