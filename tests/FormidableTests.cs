@@ -34,7 +34,7 @@ public class FormidableTests
         return path;
     }
 
-    private static void WaitUntil(Func<bool> done)
+    internal static void WaitUntil(Func<bool> done)
     {
         for (int i = 0; i < 100 && !done(); i++)
         {

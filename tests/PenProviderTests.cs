@@ -2,7 +2,7 @@ using Evmetix.Live.PenAccess.Common;
 using Formidable.PenDataProvider;
 using System;
 using System.IO;
-using System.Threading;
+using System.Collections.Generic;
 using Xunit;
 
 public class PenProviderTests
@@ -29,27 +29,30 @@ public class PenProviderTests
         IPenData[] delivered = null;
         provider.PenDataAvailable += (pen, penData) => delivered = penData;
         Directory.Move(MakePen("PEN-A", "a.pgc", "b.stf2"), Path.Combine(dock, "PEN-A"));
-        for (int i = 0; i < 50 && delivered == null; i++)
-            Thread.Sleep(100);
+        FormidableTests.WaitUntil(() => delivered != null);
         provider.disposePens();
         Assert.Equal(2, delivered.Length);
         Assert.Contains(delivered, item => item.GetDataType() == PenDataType.STF2);
     }
 
     [Fact]
-    public void ALockedPenIsReadOnlyOnceUnlocked()
+    public void ALockedPenIsReadOnlyOnceAHandlerUnlockedIt()
     {
         Directory.Move(MakePen("PEN-L", "a.pgc", "password"), Path.Combine(dock, "PEN-L"));
         var provider = new PenProvider();
-        int unlockRequests = 0, reads = 0;
-        provider.PenDataAvailable += (pen, penData) => reads++;
-        provider.PenUnlockRequired += pen => unlockRequests++;
+        int unlockRequests = 0;
+        var readAfterRequests = new List<int>();
+        provider.PenDataAvailable += (pen, penData) => readAfterRequests.Add(unlockRequests);
+        provider.PenUnlockRequired += pen =>
+        {
+            if (++unlockRequests == 2)
+                ((IPenSecurity)pen).Unlock("secret");
+        };
         provider.EnumeratePens();
-        Assert.Equal(new[] { 1, 0 }, new[] { unlockRequests, reads });
-
-        provider.PenUnlockRequired += pen => ((IPenSecurity)pen).Unlock("secret");
+        FormidableTests.WaitUntil(() => unlockRequests == 1);
         provider.EnumeratePens();
+        FormidableTests.WaitUntil(() => readAfterRequests.Count > 0);
         provider.disposePens();
-        Assert.Equal(new[] { 2, 1 }, new[] { unlockRequests, reads });
+        Assert.Equal(new[] { 2 }, readAfterRequests);
     }
 }

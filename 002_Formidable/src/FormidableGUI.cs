@@ -13,7 +13,7 @@ namespace Formidable
     class FormidableGUI : Form
     {
         private PenDocumentStorage penDocumentStorage;
-        private ListView documentList = new ListView { View = View.Details, Dock = DockStyle.Fill, FullRowSelect = true };
+        private ListView documentList = new ListView { View = View.Details, Dock = DockStyle.Fill };
         private NotifyIcon notifyIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = "Formidable", Visible = true };
         private TextBox address = new TextBox { Text = Properties.Settings.Default.FormidableAddress };
         private TextBox inbox = new TextBox { Text = Properties.Settings.Default.PenDataInbox };

@@ -3,6 +3,7 @@ using Evmetix.Live.PenAccess.Common;
 using Common.Logging;
 using Formidable.FormidableCommunicator;
 using System;
+using System.Threading;
 
 namespace Formidable.PenDataProvider
 {
@@ -27,14 +28,13 @@ namespace Formidable.PenDataProvider
         public IFormidableCommunicator FormidableCommunicator { get; set; }
 
         /// <summary>
-        /// Handles the pens that were docked before the provider was made.
+        /// Hands the pens that were docked before the provider was made to a thread of their own,
+        /// like docked ones, so a pen that asks for its password does not hold up the caller.
         /// </summary>
         public void EnumeratePens()
         {
-            foreach (IPen pen in penDock.GetDockedPens())
-            {
-                HandlePen(pen);
-            }
+            IPen[] pens = penDock.GetDockedPens();
+            ThreadPool.QueueUserWorkItem(state => Array.ForEach(pens, penDock_PenDocked));
         }
 
         public void disposePens()
