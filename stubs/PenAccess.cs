@@ -68,14 +68,10 @@ namespace Evmetix.Live.PenAccess.Client
         private readonly HashSet<string> known;
         private readonly Timer timer = new Timer(1000) { AutoReset = false };
 
-        public PenDock() : this(Environment.GetEnvironmentVariable("EVMETIX_PEN_DOCK")
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PenDock"))
+        public PenDock()
         {
-        }
-
-        public PenDock(string folder)
-        {
-            this.folder = folder;
+            folder = Environment.GetEnvironmentVariable("EVMETIX_PEN_DOCK")
+                ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PenDock");
             Directory.CreateDirectory(folder);
             known = new HashSet<string>(Directory.GetDirectories(folder));
             timer.Elapsed += (sender, e) => Poll();
