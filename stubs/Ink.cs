@@ -1,7 +1,5 @@
 // Stand-in for Evmetix.Live.Ink, the pen maker's ink library, which no registry serves.
-// It reads and writes plain formats of its own (see README.md): STF2 is a line "STF2" and then
-// one stroke a line, points as "x,y" separated by spaces; PGC11 is a line "PGC11 <strokes>" and
-// then one stroke a line, points as "x,y" separated by ";".
+// It reads and writes plain text formats of its own, described in README.md.
 namespace Evmetix.Live.Ink
 {
 	using System;

@@ -1,8 +1,5 @@
 // Stand-in for the pen maker's pen SDK (Evmetix.Live.PenAccess) and the pen device it talks to,
-// neither of which can be had here. The device is a dock folder, given by the environment
-// variable EVMETIX_PEN_DOCK: each sub-folder is a docked pen named by its id, its .pgc, .stf2,
-// .encrypted-pgc and .encrypted-stf2 files are its pen data, a "password" file keeps it locked
-// until Unlock gets that password, and a "clock" file holds its SYSTEM_TIME.
+// neither of which can be had here. The device is a dock folder, described in README.md.
 namespace Evmetix.Live.PenAccess.Common
 {
     using System;
@@ -88,10 +85,7 @@ namespace Evmetix.Live.PenAccess.Client
             string[] docked = Directory.GetDirectories(folder);
             known.IntersectWith(docked);
             foreach (string path in docked.Where(known.Add))
-            {
-                if (PenDocked != null)
-                    PenDocked(new Pen(path));
-            }
+                PenDocked?.Invoke(new Pen(path));
             timer.Start();
         }
 

@@ -60,10 +60,11 @@ public class FormidableTests
     [Fact]
     public void TheProgramStoresInboxFilesAndDockedPensAndRemovesThem()
     {
-        string inbox = NewFolder(), dock = NewFolder(), pen = Path.Combine(dock, "PEN-D");
+        string inbox = NewFolder(), dock = NewFolder(), pen = Path.Combine(dock, "PEN-D"), unstored = Path.Combine(dock, "PEN-F");
         Environment.SetEnvironmentVariable("EVMETIX_PEN_DOCK", dock);
         Directory.CreateDirectory(pen);
         File.WriteAllText(Path.Combine(pen, "a.stf2"), "STF2\n1,2 3,4\n");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(unstored).FullName, "a.pgc"), "PGC11 1\n1,1\n");
         LoginForm.StoreLogin("user", "secret", "http://127.0.0.1:9");
         Settings.Default.PenDataInbox = inbox;
         Settings.Default.EnablePenDataInbox = true;
@@ -71,13 +72,35 @@ public class FormidableTests
         new FormidableApplicationContext();
         File.WriteAllText(Path.Combine(inbox, "b.pgc"), "PGC11 1\n1,1\n");
         var documents = PenDocumentStorage.Instance;
-        WaitUntil(() => File.Exists(Path.Combine(inbox, "b.pgc")) == false && documents.PenDocuments.Any(document => document.Name == "PEN-D"));
+        documents.PenDocumentChanged += document => { if (document.Name == "PEN-F") throw new IOException(); };
+        WaitUntil(() => File.Exists(Path.Combine(inbox, "b.pgc")) == false && documents.PenDocuments.Count(document => document.Name.StartsWith("PEN")) == 2);
         Application.OpenForms[0].Close();
 
         Assert.Contains(documents.PenDocuments, document => document.Name == "(From file)");
         Assert.Contains(documents.PenDocuments, document => document.Name == "PEN-D" && document.Format == "pgc");
         Assert.Empty(Directory.GetFiles(inbox));
         Assert.Empty(Directory.GetFiles(pen));
+        Assert.NotEmpty(Directory.GetFiles(unstored));
+    }
+
+    [Fact]
+    public void TheInboxReportsAFileUntilItsHandlerReturnsAndStopsWhenStopped()
+    {
+        string file = NewFile("a.pgc", "");
+        var provider = new FileSystemPenDataProvider(Path.GetDirectoryName(file));
+        var reported = new System.Collections.Generic.List<string>();
+        provider.PenDataFileAvailable += path =>
+        {
+            reported.Add(path);
+            if (reported.Count == 1)
+                throw new IOException();
+            provider.Stop();
+        };
+        provider.Start();
+        WaitUntil(() => reported.Count == 2);
+        File.Copy(file, file + ".pgc");
+        Thread.Sleep(4000);
+        Assert.Equal(new[] { file, file }, reported);
     }
 
     [Fact]

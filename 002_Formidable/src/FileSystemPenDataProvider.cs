@@ -24,6 +24,7 @@ namespace Formidable
         private List<string> filesToDelete;
         private const int SCAN_PERIOD = 3; //seconds
         private string directory;
+        private bool started;
 
 
         public FileSystemPenDataProvider(string directory)
@@ -57,11 +58,13 @@ namespace Formidable
 
         public void Stop()
         {
+            started = false;
             this.timer.Stop();
         }
 
         public void Start()
         {
+            started = true;
             this.timer.Start();
 
         }
@@ -98,22 +101,29 @@ namespace Formidable
 
                     foreach (string filePath in files.ToArray())
                     {
-                        // A path is reported at most once while it stays in fileList; it can only
-                        // be reported again after being deleted through DeletePenData.
+                        // A path is reported until its handler returns, then not again while it
+                        // stays in fileList, until it is deleted through DeletePenData.
                         if ((!fileList.Contains(filePath)) && isProcessable(filePath))
                         {
-                            this.fileList.Add(filePath);
-                            this.PenDataFileAvailable(filePath);    
+                            try
+                            {
+                                this.PenDataFileAvailable(filePath);
+                                this.fileList.Add(filePath);
+                            }
+                            catch (Exception err)
+                            {
+                                logger.Warn("FileSystemPenDataProvider::timer_Elapsed, unable to report " + filePath, err);
+                            }
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    // A scan failure skips the delete pass for this tick; the timer is rearmed so
-                    // scanning resumes in SCAN_PERIOD seconds.
+                    // A scan failure skips the delete pass for this tick; a started timer is
+                    // rearmed so scanning resumes in SCAN_PERIOD seconds.
                     logger.Warn("FileSystemPenDataProvider::timer_Elapsed, caught exception while scanning for files", ex);
                     //restart the timer
-                    this.timer.Start();
+                    this.timer.Enabled = started;
                     return;
                 }
 
@@ -142,7 +152,7 @@ namespace Formidable
                     filesToDelete.RemoveAt(i);
                 }
             }
-            this.timer.Start();
+            this.timer.Enabled = started;
         }
 
         /// <summary>

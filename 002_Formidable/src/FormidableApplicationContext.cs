@@ -55,8 +55,7 @@ namespace Formidable
             }
 
             // Everything after this point runs only after a successful login or when stored
-            // credentials and a server address already exist. On cancel, no form is shown and no
-            // message loop target exists, so the context does nothing.
+            // credentials and a server address already exist. On cancel, the application exits.
             if (result == DialogResult.OK)
             {
                 // A save of any setting re-applies the inbox setting and reloads the communicator
@@ -82,18 +81,22 @@ namespace Formidable
                 enumTimer.Elapsed += timedEnumEvent;
                 enumTimer.Enabled = true;
             }
+            else
+            {
+                Application.Exit();
+            }
         }
 
         /// <summary>
         /// Runs once, one second after startup, to pick up pens that were already docked before the
-        /// provider subscribed. The timer turns itself off after the first run. If enumeration
-        /// throws, the disable line is never reached.
+        /// provider subscribed. The timer turns itself off first, so a slow or failing enumeration
+        /// is not run again.
         /// </summary>
         private void timedEnumEvent(System.Object source, ElapsedEventArgs e)
         {
+            ((Timer)source).Enabled = false;
             logger.Info("Checking for existing pens...");
             penProvider.EnumeratePens();
-            ((Timer)source).Enabled = false;
         }
 
         /// <summary>
@@ -254,10 +257,9 @@ namespace Formidable
         }
 
         /// <summary>
-        /// Turns one batch of pen data into documents. Documents are stored only after the strokes
-        /// are removed from the pen, so a batch is never both kept on the pen and queued. If
-        /// removal fails, nothing from the batch is stored and the same data comes back on a later
-        /// read.
+        /// Turns one batch of pen data into documents. Documents are stored before the strokes are
+        /// removed from the pen, so a failure never loses strokes. If storing fails, the strokes
+        /// stay on the pen and the same data comes back on a later read.
         /// </summary>
         private void PenDataAvailable(IPen pen, IPenData[] penDatas)
         {
@@ -319,21 +321,18 @@ namespace Formidable
             // Remove the strokes, should never throw exception, but if it does, the strokes stay and will be available on the next pen rotation..
             try
             {
-                logger.Info("Removing all strokes from pen " + pen.GetId());
-                (pen as IPenStrokes).RemoveStrokes();
-
-                // Storing happens inside the same try as the removal. A failure while storing one
-                // document is also reported as a stroke-removal failure, even though the strokes
-                // may already be gone.
                 foreach (PenDocument item in newDocuments)
                 {
                     penDocumentStorage.AddPenDocument(item);
                 }
+
+                logger.Info("Removing all strokes from pen " + pen.GetId());
+                (pen as IPenStrokes).RemoveStrokes();
             }
             catch (Exception err)
             {
                 string msg = String.Format("Could not remove strokes from pen: '{0}'. ", err.Message);
-                msg += "Not adding " + newDocuments.Count + " documents to list";
+                msg += newDocuments.Count + " documents stay on the pen";
 
                 logger.Error(msg, err);
 
@@ -383,16 +382,20 @@ namespace Formidable
         }
 
         /// <summary>
-        /// Logs the failure and tells the user before exiting. If the failure happens before the
-        /// GUI exists, guiForm is still null when this runs.
+        /// Logs the failure and tells the user before exiting, in a plain message box if the failure
+        /// happens before the GUI exists.
         /// </summary>
         private void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs args)
         {
-            Exception exception = args.ExceptionObject as Exception;
+            Exception exception = args.ExceptionObject as Exception ?? new Exception(args.ExceptionObject.ToString());
 
             logger.Fatal("Unhandled exception : ", exception);
 
-            guiForm.ShowErrorMessageBox("An unexpected error has occurred: '" + exception.Message + "'\nPlease check the logfiles for more information.\nPress OK to close Formidable.", "An error has occurred");
+            string message = "An unexpected error has occurred: '" + exception.Message + "'\nPlease check the logfiles for more information.\nPress OK to close Formidable.";
+            if (guiForm == null)
+                MessageBox.Show(message, "An error has occurred", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            else
+                guiForm.ShowErrorMessageBox(message, "An error has occurred");
 
             Application.Exit();
         }
