@@ -78,26 +78,23 @@ namespace Formidable
             if (this.PenDataFileAvailable != null)
             {
                 string[] unencryptedPgcFiles = { };
-                string[] unencyptedSTFFiles = { };
-                string[] penPgcFiles = { };
-                string[] penSTFFiles = { };
+                string[] unencryptedStf2Files = { };
+                string[] encryptedStf2Files = { };
+                string[] encryptedPgcFiles = { };
 
                 try
                 {
                     unencryptedPgcFiles = System.IO.Directory.GetFiles(this.directory, "*.pgc");
-                    unencyptedSTFFiles = System.IO.Directory.GetFiles(this.directory, "*.stf2");
-                    // The variable names are swapped relative to the patterns (this one holds
-                    // encrypted stf2), but since all four arrays are merged below, only the
-                    // combined set matters.
-                    penPgcFiles = System.IO.Directory.GetFiles(this.directory, "*.encrypted-stf2");
-                    penSTFFiles = System.IO.Directory.GetFiles(this.directory, "*.encrypted-pgc");
+                    unencryptedStf2Files = System.IO.Directory.GetFiles(this.directory, "*.stf2");
+                    encryptedStf2Files = System.IO.Directory.GetFiles(this.directory, "*.encrypted-stf2");
+                    encryptedPgcFiles = System.IO.Directory.GetFiles(this.directory, "*.encrypted-pgc");
 
                     //gather files
                     List<string> files = new List<string>();
                     files.AddRange(unencryptedPgcFiles);
-                    files.AddRange(unencyptedSTFFiles);
-                    files.AddRange(penPgcFiles);
-                    files.AddRange(penSTFFiles);
+                    files.AddRange(unencryptedStf2Files);
+                    files.AddRange(encryptedStf2Files);
+                    files.AddRange(encryptedPgcFiles);
 
                     foreach (string filePath in files.ToArray())
                     {
@@ -138,7 +135,7 @@ namespace Formidable
                             File.Delete(nextFileToDelete);
                         }
                        
-                    } catch (System.Exception e1)
+                    } catch (System.Exception)
                     {
                         // The path stays in filesToDelete and fileList, so it is retried on the
                         // next tick and not re-reported meanwhile.
@@ -172,7 +169,7 @@ namespace Formidable
                 //Is it possible to get lock to file?  If yes, "it's ok"   
                 fs = System.IO.File.Open(filePath, FileMode.Open, FileAccess.Write, FileShare.None);
             }
-            catch (Exception exx)
+            catch (Exception)
             {
                 return false;
             }
