@@ -185,7 +185,7 @@ namespace Formidable
             penProvider.FormidableCommunicator = formidableCommunicator;
             penProvider.PenAttached += penProvider_PenAttached;
             penProvider.PenDataAvailable += PenDataAvailable;
-            penProvider.PenUnlockRequired += penDataProvider_PenUnlockRequired;
+            penProvider.PenUnlockRequired += penProvider_PenUnlockRequired;
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace Formidable
         /// Tries the stored password for this pen id first. If the unlock throws, or no password is
         /// stored, it falls back to asking the user with a modal dialog.
         /// </summary>
-        private void penDataProvider_PenUnlockRequired(IPen pen)
+        private void penProvider_PenUnlockRequired(IPen pen)
         {
             if (Properties.Settings.Default.GetPenPassword(pen.GetId()) != null)
             {
@@ -277,8 +277,7 @@ namespace Formidable
                 if (item.GetDataType() == PenDataType.ENCRYPTED_EVMETIX_PGC)
                 {
                     logger.Info("Handling encrypted PGC in pen " + pen.GetId());
-                    EncryptedPGC dataProvider = new EncryptedPGC(item, pen.GetId());
-                    newDocuments.Add(new PenDocument(dataProvider, preDecryptedData: true));
+                    newDocuments.Add(new PenDocument(new EncryptedPGC(item, pen.GetId()), preDecryptedData: true));
                 }
                 else if (item.GetDataType() == PenDataType.STF2)
                 {
@@ -290,20 +289,17 @@ namespace Formidable
                         continue;
                     }
                     logger.Info("Handling STF2 data in pen " + pen.GetId());
-                    STF2 dataProvider = new STF2(item, pen.GetId());
-                    newDocuments.Add(new PenDocument(dataProvider, preDecryptedData: true));
+                    newDocuments.Add(new PenDocument(new STF2(item, pen.GetId()), preDecryptedData: true));
                 }
                 else if (item.GetDataType() == PenDataType.ENCRYPTED_STF2)
                 {
                     logger.Info("Handling encrypted STF2 data in pen " + pen.GetId());
-                    EncryptedSTF2 dataProvider = new EncryptedSTF2(item, pen.GetId());
-                    newDocuments.Add(new PenDocument(dataProvider, preDecryptedData: true));
+                    newDocuments.Add(new PenDocument(new EncryptedSTF2(item, pen.GetId()), preDecryptedData: true));
                 }
                 else if (item.GetDataType() == PenDataType.EVMETIX_PGC)
                 {
                     logger.Info("Handling PGC data in pen " + pen.GetId());
-                    PGC dataProvider = new PGC(item, pen.GetId());
-                    newDocuments.Add(new PenDocument(dataProvider, preDecryptedData: true));
+                    newDocuments.Add(new PenDocument(new PGC(item, pen.GetId()), preDecryptedData: true));
                 }
                 else
                 {
